@@ -243,6 +243,13 @@ namespace GbaSPCBuilder
 
 			if (args[pos] == "-file")
 			{
+				// Needs the ROM name after -file.
+				if (args.Length < pos+2)
+				{
+					Console.WriteLine("Need filename");
+					return;
+				}
+
 				classobj.DefaultRomName = args[pos+1];
 				pos += 2;
 			}
@@ -250,7 +257,7 @@ namespace GbaSPCBuilder
 			Console.WriteLine("PocketSPC builder v1.0");
 			Console.WriteLine("Adding SPC's to '" + classobj.DefaultRomName + "'");
 
-			if (args[pos] == "-add")
+			if (pos < args.Length && args[pos] == "-add")
 			{
 				// Needs at least one name or pattern after -add.
 				if (args.Length < pos+2)
@@ -260,6 +267,8 @@ namespace GbaSPCBuilder
 				}
 
 				classobj.Initialize();
+				if (classobj.openRomName == null)
+					return;
 
 				for (int i=pos+1; i<args.Length; i++)
 				{
@@ -340,6 +349,9 @@ namespace GbaSPCBuilder
 
 		private void addFiles_Click(object sender, System.EventArgs e)
 		{
+			if (openRomName == null)
+				return;
+
 			OpenFileDialog ofd = new OpenFileDialog();
 			ofd.Filter = "SPC files (*.spc)|*.spc|All files (*.*)|*.*";
 			ofd.Multiselect = true;
@@ -538,6 +550,9 @@ namespace GbaSPCBuilder
 
 		private void deleteFiles_Click(object sender, System.EventArgs e)
 		{
+			if (openRomName == null)
+				return;
+
 			int[] selectedList = new int[fileList.SelectedIndices.Count];
 			fileList.SelectedIndices.CopyTo(selectedList, 0);
 
@@ -551,7 +566,8 @@ namespace GbaSPCBuilder
 			byte[] header = new byte[headerPos];
 			romFs.Read(header, 0, headerPos);
 
-			uint[] headerList = new uint[numHeaderElements];
+			// One more slot than the table stays zero, so the last entry's size runs to the end of the file.
+			uint[] headerList = new uint[numHeaderElements+1];
 			// Get the file offset list
 			BinaryReader br = new BinaryReader(romFs);
 			br.BaseStream.Seek(headerPos+8, SeekOrigin.Begin);
@@ -618,6 +634,9 @@ namespace GbaSPCBuilder
 
 		private void clearFiles_Click(object sender, System.EventArgs e)
 		{
+			if (openRomName == null)
+				return;
+
 			FileStream romFs = new FileStream(openRomName, FileMode.Open);
 			byte[] header = new byte[headerPos];
 			romFs.Read(header, 0, headerPos);
@@ -645,6 +664,9 @@ namespace GbaSPCBuilder
 
 		private void addDirectory_Click(object sender, System.EventArgs e)
 		{
+			if (openRomName == null)
+				return;
+
 			FolderBrowserDialog fbd = new FolderBrowserDialog();
 			fbd.ShowNewFolderButton = false;
 

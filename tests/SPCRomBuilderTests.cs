@@ -134,6 +134,9 @@ namespace GbaSPCBuilder
 		public void StartWithoutRomSaysUnableToLocate()
 		{
 			SPCRomBuilder form = Open(null);
+			// With no ROM open, Delete Files and Clear Files change nothing.
+			((Button)form.Controls["deleteFiles"]).PerformClick();
+			((Button)form.Controls["clearFiles"]).PerformClick();
 
 			Assert.StartsWith("Unable to locate ", form.Controls["spcRomPath"].Text);
 			Assert.Empty(Directory.GetFileSystemEntries(folder));
@@ -142,13 +145,18 @@ namespace GbaSPCBuilder
 		[Fact]
 		public void CommandLineAddsMatchingFiles()
 		{
-			byte[] rom = Bytes(256, 11);
-			File.WriteAllBytes("test.rom", rom);
 			byte[] one = Bytes(300, 13);
 			byte[] two = Bytes(200, 17);
 			File.WriteAllBytes("one.spc", one);
 			File.WriteAllBytes("two.spc", two);
 			File.WriteAllBytes("other.txt", Bytes(50, 19));
+
+			// With no ROM nothing is added.
+			Assert.Contains("Unable to locate", Run("-file", "test.rom", "-add", "*.spc"));
+			Assert.False(File.Exists("test.rom"));
+
+			byte[] rom = Bytes(256, 11);
+			File.WriteAllBytes("test.rom", rom);
 
 			Run("-file", "test.rom", "-add", "*.spc");
 
