@@ -563,8 +563,8 @@ namespace GbaSPCBuilder
 			FileStream romFs = new FileStream(openRomName, FileMode.Open);
 			int romLength = (int)romFs.Length;
 			// Keeps everything before the marker so the rebuilt file starts with the same bytes.
-			byte[] header = new byte[headerPos];
-			romFs.Read(header, 0, headerPos);
+			byte[] leadingBytes = new byte[headerPos];
+			romFs.Read(leadingBytes, 0, headerPos);
 
 			// One more slot than the table stays zero, so the last entry's size runs to the end of the file.
 			uint[] headerList = new uint[numHeaderElements+1];
@@ -577,7 +577,7 @@ namespace GbaSPCBuilder
 			// Create a temp file buffer
 			string tempRomName = Path.GetTempFileName();
 			FileStream tempStream = new FileStream(tempRomName, FileMode.Truncate);
-			tempStream.Write(header, 0, headerPos);
+			tempStream.Write(leadingBytes, 0, headerPos);
 			tempStream.Close();
 
 			// Writes a fresh marker and empty table after the copied bytes, which also pads them
@@ -638,14 +638,14 @@ namespace GbaSPCBuilder
 				return;
 
 			FileStream romFs = new FileStream(openRomName, FileMode.Open);
-			byte[] header = new byte[headerPos];
-			romFs.Read(header, 0, headerPos);
+			byte[] leadingBytes = new byte[headerPos];
+			romFs.Read(leadingBytes, 0, headerPos);
 			romFs.Close();
 
 			// Truncate empties the file before the saved leading bytes are written back, and then
 			// FixupRom adds a fresh empty table.
 			romFs = new FileStream(openRomName, FileMode.Truncate);
-			romFs.Write(header, 0, headerPos);
+			romFs.Write(leadingBytes, 0, headerPos);
 			romFs.Close();
 
 			headerPos = this.FixupRom(openRomName);
