@@ -231,11 +231,11 @@ namespace GbaSPCBuilder
 		static void Main(string[] args)
 		{
 
-			SPCRomBuilder classobj = new SPCRomBuilder();
+			SPCRomBuilder builder = new SPCRomBuilder();
 
 			if (args.Length == 0)
 			{
-				Application.Run(classobj);
+				Application.Run(builder);
 				return;
 			}
 
@@ -250,12 +250,12 @@ namespace GbaSPCBuilder
 					return;
 				}
 
-				classobj.DefaultRomName = args[pos+1];
+				builder.DefaultRomName = args[pos+1];
 				pos += 2;
 			}
 
 			Console.WriteLine("PocketSPC builder v1.0");
-			Console.WriteLine("Adding SPC's to '" + classobj.DefaultRomName + "'");
+			Console.WriteLine("Adding SPC's to '" + builder.DefaultRomName + "'");
 
 			if (pos < args.Length && args[pos] == "-add")
 			{
@@ -266,8 +266,8 @@ namespace GbaSPCBuilder
 					return;
 				}
 
-				classobj.Initialize();
-				if (classobj.openRomName == null)
+				builder.Initialize();
+				if (builder.openRomName == null)
 					return;
 
 				for (int i=pos+1; i<args.Length; i++)
@@ -280,7 +280,7 @@ namespace GbaSPCBuilder
 					foreach (FileInfo finfo in flist)
 					{
 						Console.WriteLine("Adding: " + finfo.Name);
-						classobj.AddFileToEnd(finfo.FullName);
+						builder.AddFileToEnd(finfo.FullName);
 					}
 				}
 			}
