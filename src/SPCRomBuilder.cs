@@ -309,7 +309,7 @@ namespace GbaSPCBuilder
 			for (pos = 0; pos < 0x3F; pos++)
 			{
 				if (pos >= spcName.Length)
-					romFinst.WriteByte((byte)0);
+					romFinst.WriteByte(0);
 				else
 					romFinst.WriteByte((byte)spcName[pos]);
 			}
